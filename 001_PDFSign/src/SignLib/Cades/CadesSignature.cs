@@ -32,6 +32,7 @@ using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.Tsp;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Ess;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 
 namespace SignLib.Cades
