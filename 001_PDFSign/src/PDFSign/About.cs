@@ -2,14 +2,10 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using PDFSign.Properties;
-using NETCommon.Security;
 using System.Reflection;
 using System.Xml.Serialization;
 
-using NETCommon.UpdateAssistant;
-using NETCommon.SearchAssistant;
 using NETCommon.UI.Controls;
-using NETCommon.UI.Dialogs;
 
 namespace PDFSign
 {

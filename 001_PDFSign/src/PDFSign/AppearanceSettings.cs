@@ -48,7 +48,7 @@ namespace PDFSign {
 			FontSize = 8;
 			Right2LeftText = false;
 			SignatureBox = signatureBox.signer | signatureBox.location | signatureBox.reason | signatureBox.date;
-			DateFormat = "yyyy.mm.dd";
+			DateFormat = "yyyy.MM.dd";
 			CustomText = "";
 			UseCustomText = false;
 			Labels = false;
@@ -114,7 +114,7 @@ namespace PDFSign {
 			FontSize = StringToFloat(rk.GetValue("font-size", "8").ToString());
 			Right2LeftText = rk.GetValue("right-to-left", "no").ToString() == "yes";
 			SignatureBox = (signatureBox)rk.GetValue("content", (int)15);
-			DateFormat = rk.GetValue("date-format", "yyyy.mm.dd").ToString();
+			DateFormat = rk.GetValue("date-format", "yyyy.MM.dd").ToString();
 			CustomText = rk.GetValue("custom-text", "").ToString();
 			UseCustomText = rk.GetValue("use-custom-text", "no").ToString() == "yes";
 			Labels = rk.GetValue("labels", "no").ToString() == "yes";
@@ -176,7 +176,7 @@ namespace PDFSign {
 				FontSize = StringToFloat(PDFSign.GetAttributeValue(xx, "font-size", "8"));
 				Right2LeftText = PDFSign.GetAttributeValue(xx, "right-to-left", "no") == "yes";
 				SignatureBox = (signatureBox)int.Parse(PDFSign.GetAttributeValue(xx, "content", "15"));
-				DateFormat = PDFSign.GetAttributeValue(xx, "date-format", "yyyy.mm.dd");
+				DateFormat = PDFSign.GetAttributeValue(xx, "date-format", "yyyy.MM.dd");
 				CustomText = PDFSign.GetAttributeValue(xx, "custom-text", "");
 				UseCustomText = PDFSign.GetAttributeValue(xx, "use-custom-text", "no") == "yes";
 				Labels = PDFSign.GetAttributeValue(xx, "labels", "no") == "yes";

@@ -611,7 +611,7 @@ namespace PDFSign
 
 		private static string GetExtractPath(string folder, string name)
 		{
-			string root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+			string root = Path.GetFullPath(Path.GetFullPath(folder).TrimEnd('\\') + "\\");
 			string full = Path.GetFullPath(root + name);
 			return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null;
 		}

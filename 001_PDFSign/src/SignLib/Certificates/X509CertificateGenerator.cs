@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -121,13 +122,14 @@ namespace SignLib.Certificates
                 gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(Extensions.KeyUsages));
             X509Certificate cert = gen.Generate(new Asn1SignatureFactory(SignatureAlgorithm.ToString(), keys.Private, random));
 
-            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            Pkcs12Store store = new Pkcs12StoreBuilder().SetUseDerEncoding(true)
+                .SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
             string alias = string.IsNullOrEmpty(FriendlyName) ? "certificate" : FriendlyName;
             store.SetKeyEntry(alias, new AsymmetricKeyEntry(keys.Private), new X509CertificateEntry[] { new X509CertificateEntry(cert) });
             using (MemoryStream ms = new MemoryStream())
             {
                 store.Save(ms, (password ?? "").ToCharArray(), random);
-                return Pkcs12Utilities.ConvertToDefiniteLength(ms.ToArray(), (password ?? "").ToCharArray());
+                return ms.ToArray();
             }
         }
     }
