@@ -60,11 +60,6 @@ namespace TimestampServer
             listener.BeginGetContext(Answer, null);
         }
 
-        public void Stop()
-        {
-            listener.Close();
-        }
-
         private void Answer(IAsyncResult result)
         {
             HttpListenerContext context;
