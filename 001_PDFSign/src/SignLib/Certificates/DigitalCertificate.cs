@@ -19,7 +19,7 @@ namespace SignLib.Certificates
         /// </summary>
         public static void LogOnEToken(X509Certificate2 certificate)
         {
-            if (string.IsNullOrEmpty(SmartCardPin) || certificate == null || !certificate.HasPrivateKey)
+            if (string.IsNullOrEmpty(SmartCardPin) || !certificate.HasPrivateKey)
                 return;
             RSACryptoServiceProvider key = certificate.PrivateKey as RSACryptoServiceProvider;
             if (key == null)
