@@ -1,6 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Ess;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
 using SignLib;
 using SignLib.Cades;
 using Xunit;
@@ -52,6 +57,21 @@ namespace Security.Tests
 
             Assert.Null(verify.UnsignedDocument);
             Assert.Equal(Fixtures.Certificate().Thumbprint, Assert.Single(verify.Signatures).SignatureCertificate.Thumbprint);
+        }
+
+        [Theory]
+        [InlineData(HashAlgorithm.SHA1, "1.2.840.113549.1.9.16.2.12", "SHA-1")]
+        [InlineData(HashAlgorithm.SHA256, "1.2.840.113549.1.9.16.2.47", "SHA-256")]
+        public void CadesSignatureCarriesTheSigningCertificatesHash(HashAlgorithm hash, string attribute, string certHash)
+        {
+            CadesSignature cs = Signer(SignatureStandard.Cades, false);
+            cs.HashAlgorithm = hash;
+
+            SignerInformation signer = new CmsSignedData(cs.ApplyDigitalSignature(Document)).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+            Asn1Encodable value = signer.SignedAttributes[new DerObjectIdentifier(attribute)].AttrValues[0];
+
+            byte[] expected = DigestUtilities.CalculateDigest(certHash, Fixtures.Certificate().RawData);
+            Assert.Equal(expected, hash == HashAlgorithm.SHA1 ? SigningCertificate.GetInstance(value).GetCerts()[0].GetCertHash() : SigningCertificateV2.GetInstance(value).GetCerts()[0].GetCertHash());
         }
 
         [Fact]

@@ -330,7 +330,9 @@ namespace SignLib.Cades
                 if (HashAlgorithm == HashAlgorithm.SHA256) hash = new Oid(_SHA256_);
                 if (HashAlgorithm == HashAlgorithm.SHA384) hash = new Oid(_SHA384_);
                 if (HashAlgorithm == HashAlgorithm.SHA512) hash = new Oid(_SHA512_);
-                gen.AddSigner(signerCert, parser.ReadCertificate(signerCert.RawData), hash.Value, (AttributeTable)null, (AttributeTable)null);
+                AsnEncodedData essCert = GetESSCertIDv2Signature(signerCert, HashAlgorithm);
+                AttributeTable signedAttributes = new AttributeTable(new DerSet(new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(essCert.Oid.Value), (Asn1Set)Asn1Object.FromByteArray(essCert.RawData))));
+                gen.AddSigner(signerCert, parser.ReadCertificate(signerCert.RawData), hash.Value, signedAttributes, (AttributeTable)null);
                 return gen.Generate(signerCert, true, _PKCS7_DATA_, new CmsProcessableByteArray(msg), !IsDetachedSignature, (System.Collections.Generic.List<byte[]>)null, (System.Collections.Generic.List<byte[]>)null).GetEncoded();
             }
             catch (Exception ex)
