@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -95,6 +96,22 @@ namespace Security.Tests
             Assert.Equal(10 * 72f / 25.4f, position[1], 0);
             for (int page = 2; page <= 3; page++)
                 Assert.Contains(" Do", PageText(reader, page));
+
+            // right-to-left text aligned right sits where left-to-right text aligned right does
+            string[] leftToRight = TextLineStarts(reader);
+            Assert.NotEmpty(leftToRight);
+            sign.AppearanceSettings.Right2LeftText = true;
+            Assert.Equal(leftToRight, TextLineStarts(SignAndVerify(sign, MakePdf(3))));
+        }
+
+        // The x of each text line in the signature's layer n2
+        static string[] TextLineStarts(PdfReader reader)
+        {
+            PdfDictionary frm = reader.AcroFields.GetFieldItem(reader.AcroFields.GetSignatureNames()[0]).GetWidget(0)
+                .GetAsDict(PdfName.Ap).GetAsStream(PdfName.N).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("FRM"));
+            PrStream n2 = (PrStream)frm.GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("n2"));
+            return System.Text.RegularExpressions.Regex.Matches(Encoding.ASCII.GetString(PdfReader.GetStreamBytes(n2)), @"1 0 0 1 (\S+) \S+ Tm")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
         [Fact]
