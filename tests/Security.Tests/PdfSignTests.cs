@@ -185,8 +185,12 @@ namespace Security.Tests
         [Fact]
         public void SignsWithACertificateFromTheStoreFoundByItsIssuer()
         {
-            // a new name, so that certificates left in the store by earlier runs are not found instead
-            byte[] data = Fixtures.MakePfx("Store Signer " + Guid.NewGuid().ToString("N"));
+            // a new name, so that certificates left in the store by earlier runs are not found instead;
+            // Mono's store loses a key one of whose numbers starts with a zero byte, so such keys are made again
+            byte[] data;
+            do
+                data = Fixtures.MakePfx("Store Signer " + Guid.NewGuid().ToString("N"));
+            while (KeyHasALeadingZero(data));
             string pfx = Fixtures.Temp("store.pfx");
             File.WriteAllBytes(pfx, data);
             System.Security.Cryptography.X509Certificates.X509Certificate2 cert =
@@ -196,9 +200,17 @@ namespace Security.Tests
             Assert.Equal(0, Run("certmgr", "-add -c My " + cer));
             Assert.Equal(0, Run("certmgr", "-importKey -c -p " + Fixtures.PfxPassword + " My " + pfx));
             PDFSign.PDFSign sign = new PDFSign.PDFSign();
-            sign.CertificateSettings = new CertificateSettings(CertificateSettings.certificateStore.currentUser, cert.Issuer, null);
+            // a PIN is for keys on tokens and leaves this software key as it is
+            sign.CertificateSettings = new CertificateSettings(CertificateSettings.certificateStore.currentUser, cert.Issuer, "1234");
 
             SignAndVerify(sign, MakePdf(1));
+        }
+
+        static bool KeyHasALeadingZero(byte[] pfx)
+        {
+            System.Security.Cryptography.RSAParameters key = ((System.Security.Cryptography.RSA)new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                pfx, Fixtures.PfxPassword, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true);
+            return new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }.Any(number => number[0] == 0);
         }
 
         static int Run(string program, string arguments)

@@ -15,14 +15,14 @@ namespace SignLib.Certificates
         public static string SmartCardPin { get; set; }
 
         /// <summary>
-        /// Opens the certificate's CSP key with SmartCardPin, so that signing does not prompt for it
+        /// Opens the certificate's CSP key on a hardware device with SmartCardPin, so that signing does not prompt for it
         /// </summary>
         public static void LogOnEToken(X509Certificate2 certificate)
         {
             if (string.IsNullOrEmpty(SmartCardPin) || !certificate.HasPrivateKey)
                 return;
             RSACryptoServiceProvider key = certificate.PrivateKey as RSACryptoServiceProvider;
-            if (key == null)
+            if (key == null || !key.CspKeyContainerInfo.HardwareDevice)
                 return;
             SecureString pin = new SecureString();
             foreach (char c in SmartCardPin)
