@@ -67,7 +67,10 @@ namespace Security.Tests
             CadesSignature cs = Signer(SignatureStandard.Cades, false);
             cs.HashAlgorithm = hash;
 
-            SignerInformation signer = new CmsSignedData(cs.ApplyDigitalSignature(Document)).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+            byte[] signature = cs.ApplyDigitalSignature(Document);
+            Assert.True(Assert.Single(new CadesVerify(signature).Signatures).SignatureIsValid);
+
+            SignerInformation signer = new CmsSignedData(signature).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
             Asn1Encodable value = signer.SignedAttributes[new DerObjectIdentifier(attribute)].AttrValues[0];
 
             byte[] expected = DigestUtilities.CalculateDigest(certHash, Fixtures.Certificate().RawData);
