@@ -85,11 +85,15 @@ namespace Security.Tests
             cs.TimeStamping.HashAlgorithm = HashAlgorithm.SHA256;
             cs.TimeStamping.UseNonce = true;
 
-            CadesSignatureInfo info = Assert.Single(new CadesVerify(cs.ApplyDigitalSignature(Document)).Signatures);
+            byte[] signature = cs.ApplyDigitalSignature(Document);
+            CadesSignatureInfo info = Assert.Single(new CadesVerify(signature).Signatures);
 
             Assert.True(info.SignatureIsValid);
             Assert.True(info.SignatureIsTimestamped);
             Assert.True(Math.Abs((DateTime.UtcNow - info.TimestampInfo.Time).TotalMinutes) < 5);
+            // the token is the signature's time-stamp only
+            SignerInformation signer = new CmsSignedData(signature).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+            Assert.Equal("1.2.840.113549.1.9.16.2.14", Assert.Single(signer.UnsignedAttributes.ToAttributes().GetAttributes()).AttrType.Id);
         }
 
         [Fact]

@@ -1,7 +1,17 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using SignLib.Certificates;
 using Xunit;
 
@@ -42,6 +52,30 @@ namespace Security.Tests
             gen.AddToSubject(SubjectType.CN, commonName);
             gen.Extensions.AddKeyUsage(CertificateKeyUsage.DigitalSignature);
             return gen.GenerateCertificate(PfxPassword, false);
+        }
+
+        // A PFX whose certificate "Test CA" issued, so its issuer and subject differ
+        public static string IssuedPfxFile(string commonName)
+        {
+            SecureRandom random = new SecureRandom();
+            RsaKeyPairGenerator keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(random, 2048));
+            AsymmetricCipherKeyPair ca = keys.GenerateKeyPair(), signer = keys.GenerateKeyPair();
+            X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(BigInteger.Two);
+            gen.SetIssuerDN(new X509Name("CN=Test CA"));
+            gen.SetSubjectDN(new X509Name("CN=" + commonName));
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddYears(1));
+            gen.SetPublicKey(signer.Public);
+            Org.BouncyCastle.X509.X509Certificate cert = gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", ca.Private, random));
+            Pkcs12Store store = new Pkcs12StoreBuilder().SetUseDerEncoding(true)
+                .SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
+            store.SetKeyEntry("signer", new AsymmetricKeyEntry(signer.Private), new[] { new X509CertificateEntry(cert) });
+            string path = Temp("issued.pfx");
+            using (FileStream file = File.Create(path))
+                store.Save(file, PfxPassword.ToCharArray(), random);
+            return path;
         }
 
         static string StartTsa()

@@ -57,12 +57,14 @@ namespace Security.Tests
         {
             PDFSign.PDFSign.Unlock(true);
             PDFSign.PDFSign sign = Signer();
+            sign.CertificateSettings = new CertificateSettings(Fixtures.IssuedPfxFile("Test Signer"), Fixtures.PfxPassword);
             sign.Pdfa = false;
             sign.HashAlgorithm = PDFSign.PDFSign.Hash.SHA256;
 
             PdfReader reader = SignAndVerify(sign, MakePdf(2));
 
             string name = reader.AcroFields.GetSignatureNames()[0];
+            Assert.Equal("CN=Test Signer", reader.AcroFields.GetSignatureDictionary(name).GetAsString(PdfName.Name).ToUnicodeString());
             Assert.Equal("SHA256", reader.AcroFields.VerifySignature(name).GetHashAlgorithm().Substring(0, 6));
             Assert.Equal(0f, reader.AcroFields.GetFieldPositions(name)[3] - reader.AcroFields.GetFieldPositions(name)[1]);
             for (int page = 1; page <= 2; page++)
@@ -90,7 +92,9 @@ namespace Security.Tests
             sign.AppearanceSettings.Pages = AppearanceSettings.pages.all;
             sign.AppearanceSettings.Position = AppearanceSettings.position.custom;
             sign.AppearanceSettings.CustomPosition = new System.Drawing.RectangleF(10, 10, 80, 30);
+            sign.Pdfa = false;
             reader = SignAndVerify(sign, MakePdf(3));
+            Assert.Contains("(" + DateTime.Now.ToString("yyyy.MM.dd") + ")Tj", N2(reader));
             position = reader.AcroFields.GetFieldPositions(reader.AcroFields.GetSignatureNames()[0]);
             Assert.Equal(1f, position[0]);
             Assert.Equal(10 * 72f / 25.4f, position[1], 0);
@@ -104,13 +108,19 @@ namespace Security.Tests
             Assert.Equal(leftToRight, TextLineStarts(SignAndVerify(sign, MakePdf(3))));
         }
 
-        // The x of each text line in the signature's layer n2
-        static string[] TextLineStarts(PdfReader reader)
+        // The content of the signature's layer n2
+        static string N2(PdfReader reader)
         {
             PdfDictionary frm = reader.AcroFields.GetFieldItem(reader.AcroFields.GetSignatureNames()[0]).GetWidget(0)
                 .GetAsDict(PdfName.Ap).GetAsStream(PdfName.N).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("FRM"));
             PrStream n2 = (PrStream)frm.GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("n2"));
-            return System.Text.RegularExpressions.Regex.Matches(Encoding.ASCII.GetString(PdfReader.GetStreamBytes(n2)), @"1 0 0 1 (\S+) \S+ Tm")
+            return Encoding.ASCII.GetString(PdfReader.GetStreamBytes(n2));
+        }
+
+        // The x of each text line in the signature's layer n2
+        static string[] TextLineStarts(PdfReader reader)
+        {
+            return System.Text.RegularExpressions.Regex.Matches(N2(reader), @"1 0 0 1 (\S+) \S+ Tm")
                 .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 

@@ -338,7 +338,7 @@ namespace PDFSign
 				signatureText = signatureText.Replace(Environment.NewLine + Environment.NewLine, Environment.NewLine);
 			sig.SignatureText = signatureText.Trim();
 			sig.OldStyleAdobeSignature = appearance.StatusImage;
-			sig.SignedBy = sig.DigitalSignatureCertificate.IssuerName.Name;
+			sig.SignedBy = sig.DigitalSignatureCertificate.SubjectName.Name;
 			if (Test())
 				sig.Debugging = true;
 			sig.SignerContactInformation = sig.DigitalSignatureCertificate.GetNameInfo(X509NameType.EmailName, true);
@@ -381,10 +381,9 @@ namespace PDFSign
 					string tempTtf = Path.GetTempPath() + "SignLib.ttf";
 					if (!File.Exists(tempTtf))
 					{
-						Stream strm = this.GetType().Assembly.GetManifestResourceStream("PDFSign.sans.ttf");
-						byte[] bytes = new byte[strm.Length];
-						strm.Read(bytes, 0, (int)strm.Length);
-						File.WriteAllBytes(tempTtf, bytes);
+						using (Stream strm = this.GetType().Assembly.GetManifestResourceStream("PDFSign.sans.ttf"))
+						using (FileStream file = File.Create(tempTtf))
+							strm.CopyTo(file);
 					}
 					sig.FontFile = tempTtf;
 				}
@@ -433,7 +432,7 @@ namespace PDFSign
 				FileSecurity fSecurity = File.GetAccessControl(filePath);
 				SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 				NTAccount account = everyone.Translate(typeof(NTAccount)) as NTAccount;
-				fSecurity.AddAccessRule(new FileSystemAccessRule(account.ToString(), FileSystemRights.FullControl, AccessControlType.Allow));
+				fSecurity.AddAccessRule(new FileSystemAccessRule(account.ToString(), FileSystemRights.Read, AccessControlType.Allow));
 				File.SetAccessControl(filePath, fSecurity);
 			}
 			catch { }

@@ -262,7 +262,7 @@ namespace SignLib.Cades
                     }
                     catch
                     {
-                        byte[] msgConverted = Convert.FromBase64String(Convert.ToBase64String(msg));
+                        byte[] msgConverted = Convert.FromBase64String(Encoding.Default.GetString(msg));
                         signedCms.Decode(msgConverted);
                     }
                 }
@@ -455,15 +455,6 @@ namespace SignLib.Cades
                 Asn1Sequence seq1 = (Asn1Sequence)asn1in1.ReadObject();
                 v3.Add(new DerSet(seq1));
                 v2.Add(new DerSequence(v3));
-
-                Asn1InputStream asn1in2 = new Asn1InputStream(new MemoryStream(messageDigest));
-                Asn1EncodableVector v4 = new Asn1EncodableVector();
-
-                v4.Add(new DerObjectIdentifier("1.2.840.113549.1.9.16.2.25"));
-
-                Asn1Sequence seq3 = (Asn1Sequence)asn1in2.ReadObject();
-                v4.Add(new DerSet(seq3));
-                v2.Add(new DerSequence(v4));
 
                 // build the final object
                 AttributeTable attT = new AttributeTable(v2);
