@@ -14,7 +14,7 @@ namespace PDFSign
     /// </summary>
     public class About : Form
     {
-        private CommonAboutControl ca = new CommonAboutControl();
+        private CommonAboutControl aboutControl = new CommonAboutControl();
 
         private System.ComponentModel.IContainer components = null;
 
@@ -26,24 +26,24 @@ namespace PDFSign
         {
             InitializeComponent();
 
-            ca.Location = new Point(11, 12);
-            ca.Size = new Size(365, 139);
-            ca.SetLogo(Resources.pdf_sign);
-            ca.Init(System.Reflection.Assembly.GetExecutingAssembly(), "PDFSign", "www.vendor.example", "office@vendor.example");
-            ca.ActivateButton.Text = Resources.activate;
+            aboutControl.Location = new Point(11, 12);
+            aboutControl.Size = new Size(365, 139);
+            aboutControl.SetLogo(Resources.pdf_sign);
+            aboutControl.Init(System.Reflection.Assembly.GetExecutingAssembly(), "PDFSign", "www.vendor.example", "office@vendor.example");
+            aboutControl.ActivateButton.Text = Resources.activate;
 
             // if activation not allowed, show close button instead of activate
             if (!showActivation)
             {
                 Button button = new Button();
                 button.Text = Resources.strClose;
-                button.Bounds = ca.ActivateButton.Bounds;
-                ca.Controls.Add(button);
+                button.Bounds = aboutControl.ActivateButton.Bounds;
+                aboutControl.Controls.Add(button);
                 button.DialogResult = DialogResult.OK;
-                ca.HideActivateButton(false);
+                aboutControl.HideActivateButton(false);
             }
 
-            this.Controls.Add(ca);
+            this.Controls.Add(aboutControl);
         }
 
         protected override void Dispose(bool disposing)
