@@ -113,7 +113,7 @@ namespace PDFSign {
 			FontName = rk.GetValue("font-name", "Helvetica").ToString();
 			FontSize = StringToFloat(rk.GetValue("font-size", "8").ToString());
 			Right2LeftText = rk.GetValue("right-to-left", "no").ToString() == "yes";
-			SignatureBox = (signatureBox)rk.GetValue("content", (int)15);
+			SignatureBox = (signatureBox)rk.GetValue("content", 15);
 			DateFormat = rk.GetValue("date-format", "yyyy.MM.dd").ToString();
 			CustomText = rk.GetValue("custom-text", "").ToString();
 			UseCustomText = rk.GetValue("use-custom-text", "no").ToString() == "yes";
@@ -160,7 +160,7 @@ namespace PDFSign {
 				Position = (position)int.Parse(PDFSign.GetAttributeValue(xx, "position", "0"));
 				TextAlign = (SignatureTextAlign)int.Parse(PDFSign.GetAttributeValue(xx, "align", "0"));
 				CustomPosition = Rectangle.Empty;
-				string cp = PDFSign.GetAttributeValue(xx, "custom-position", "").ToString();
+				string cp = PDFSign.GetAttributeValue(xx, "custom-position", "");
 				if (cp.Length > 0) {
 					string[] pos = cp.Split(new char[] { ';' });
 					if (pos.Length == 4) {
@@ -168,7 +168,7 @@ namespace PDFSign {
 					}
 				}
 				LargeBox = PDFSign.GetAttributeValue(xx, "large-box", "no") == "yes";
-				ImagePath = PDFSign.GetAttributeValue(xx, "image-path", "").ToString();
+				ImagePath = PDFSign.GetAttributeValue(xx, "image-path", "");
 				ImageTextRelation = (imageTextRelation)int.Parse(PDFSign.GetAttributeValue(xx, "image-text", "0"));
 				StatusImage = PDFSign.GetAttributeValue(xx, "status-image", "no") == "yes";
 				CustomFont = PDFSign.GetAttributeValue(xx, "custom-font", "no") == "yes";

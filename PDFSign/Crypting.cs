@@ -28,8 +28,7 @@ namespace PDFSign {
 			CryptoStream cs = new CryptoStream(ms, alg.CreateEncryptor(), CryptoStreamMode.Write);
 			cs.Write(clearData, 0, clearData.Length);
 			cs.Close();
-			byte[] encryptedData = ms.ToArray();
-			return encryptedData;
+			return ms.ToArray();
 		}
 
 		static byte[] Decrypt(byte[] cipherData, byte[] Key, byte[] IV) {
@@ -40,8 +39,7 @@ namespace PDFSign {
 			CryptoStream cs = new CryptoStream(ms, alg.CreateDecryptor(), CryptoStreamMode.Write);
 			cs.Write(cipherData, 0, cipherData.Length);
 			cs.Close();
-			byte[] decryptedData = ms.ToArray();
-			return decryptedData;
+			return ms.ToArray();
 		}
 
 		static string Encrypt(string clearText, string Password) {

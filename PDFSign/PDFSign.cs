@@ -280,7 +280,6 @@ namespace PDFSign
 			if (!string.IsNullOrEmpty(appearance.ImagePath))
 				if (File.Exists(appearance.ImagePath))
 				{
-					byte[] jpeg =
 					sig.SignatureImage = File.ReadAllBytes(appearance.ImagePath);
 					if (appearance.ImageTextRelation == AppearanceSettings.imageTextRelation.imageAndText)
 						sig.SignatureImageType = SignatureImageType.ImageAndText;

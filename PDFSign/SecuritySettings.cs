@@ -52,11 +52,11 @@ namespace PDFSign {
 		public void LoadFromXmlElement(XmlElement parent) {
 			XmlElement xx = parent["security"];
 			if (xx != null) {
-				Encrypt = PDFSign.GetAttributeValue(xx, "encryption", "no").ToString() == "yes";
-				OwnerPassword = PDFSign.GetAttributeValue(xx, "owner", "yes").ToString() == "yes";
-				Password = Crypting.Decrypt(PDFSign.GetAttributeValue(xx, "password", "").ToString());
-				Level = (EncLevel)int.Parse(PDFSign.GetAttributeValue(xx, "level", "2").ToString());
-				Permission = (Permissions)int.Parse(PDFSign.GetAttributeValue(xx, "permissions", "0").ToString());
+				Encrypt = PDFSign.GetAttributeValue(xx, "encryption", "no") == "yes";
+				OwnerPassword = PDFSign.GetAttributeValue(xx, "owner", "yes") == "yes";
+				Password = Crypting.Decrypt(PDFSign.GetAttributeValue(xx, "password", ""));
+				Level = (EncLevel)int.Parse(PDFSign.GetAttributeValue(xx, "level", "2"));
+				Permission = (Permissions)int.Parse(PDFSign.GetAttributeValue(xx, "permissions", "0"));
 			}
 		}
 

@@ -49,8 +49,7 @@ namespace PDFSign {
 			try {
 				X509CertificateGenerator gen = CreateCertificate();
 				byte[] rawdata = gen.GenerateCertificate("", false);
-				X509Certificate2 cert = new X509Certificate2();
-				cert = new X509Certificate2(rawdata, "", X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+				X509Certificate2 cert = new X509Certificate2(rawdata, "", X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
 				if (!store.Certificates.Contains(cert)) {
 					store.Add(cert);
 				}
