@@ -241,9 +241,6 @@ namespace SignLib.Cades
                 CmsSigner cmsSignerInfo = new CmsSigner(signerCert);
                 cmsSignerInfo.IncludeOption = X509IncludeOption.EndCertOnly;
                 
-                X509CertificateParser parser = new X509CertificateParser();
-                Org.BouncyCastle.X509.X509Certificate[] chainBC = new Org.BouncyCastle.X509.X509Certificate[] { parser.ReadCertificate(signerCert.RawData) };
-                
                 X509Chain chain = GetChain(signerCert);
                 if (chain != null)
                 {
@@ -332,8 +329,8 @@ namespace SignLib.Cades
                 if (HashAlgorithm == HashAlgorithm.SHA512) hash = new Oid(_SHA512_);
                 AsnEncodedData essCert = GetESSCertIDv2Signature(signerCert, HashAlgorithm);
                 AttributeTable signedAttributes = new AttributeTable(new DerSet(new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(essCert.Oid.Value), (Asn1Set)Asn1Object.FromByteArray(essCert.RawData))));
-                gen.AddSigner(signerCert, parser.ReadCertificate(signerCert.RawData), hash.Value, signedAttributes, (AttributeTable)null);
-                return gen.Generate(signerCert, true, _PKCS7_DATA_, new CmsProcessableByteArray(msg), !IsDetachedSignature, (System.Collections.Generic.List<byte[]>)null, (System.Collections.Generic.List<byte[]>)null).GetEncoded();
+                gen.AddSigner(signerCert, parser.ReadCertificate(signerCert.RawData), hash.Value, signedAttributes, null);
+                return gen.Generate(signerCert, true, _PKCS7_DATA_, new CmsProcessableByteArray(msg), !IsDetachedSignature, null, null).GetEncoded();
             }
             catch (Exception ex)
             {
@@ -441,26 +438,26 @@ namespace SignLib.Cades
                 // An electronic Time-Stamp token shall be applied to the digital signature and not on the data being signed.
                 currentSignatureValue = currentSigner.GetSignature();
                         
-                byte[] messageDigest = GetTimestampToken(ComputeHash(currentSignatureValue, TimeStamping.HashAlgorithm));
+                byte[] timestampToken = GetTimestampToken(ComputeHash(currentSignatureValue, TimeStamping.HashAlgorithm));
 
                 // build unsigned attributes
-                Asn1InputStream asn1in1 = new Asn1InputStream(new MemoryStream(messageDigest));
-                Asn1EncodableVector v2 = new Asn1EncodableVector();
-                Asn1EncodableVector v3 = new Asn1EncodableVector();
+                Asn1InputStream tokenStream = new Asn1InputStream(new MemoryStream(timestampToken));
+                Asn1EncodableVector unsignedAttributes = new Asn1EncodableVector();
+                Asn1EncodableVector timestampAttribute = new Asn1EncodableVector();
 
                 // signatureTimeStampToken OID
-                v3.Add(new DerObjectIdentifier(_ID_TIME_STAMP_TOKEN_));
+                timestampAttribute.Add(new DerObjectIdentifier(_ID_TIME_STAMP_TOKEN_));
 
                 // signatureTimeStampToken value
-                Asn1Sequence seq1 = (Asn1Sequence)asn1in1.ReadObject();
-                v3.Add(new DerSet(seq1));
-                v2.Add(new DerSequence(v3));
+                Asn1Sequence tokenSequence = (Asn1Sequence)tokenStream.ReadObject();
+                timestampAttribute.Add(new DerSet(tokenSequence));
+                unsignedAttributes.Add(new DerSequence(timestampAttribute));
 
                 // build the final object
-                AttributeTable attT = new AttributeTable(v2);
+                AttributeTable unsignedAttributeTable = new AttributeTable(unsignedAttributes);
 
                 // Replace the unsigned attributes containing the timestamp on the current SignerInformation object
-                currentSigner = SignerInformation.ReplaceUnsignedAttributes(currentSigner, attT);
+                currentSigner = SignerInformation.ReplaceUnsignedAttributes(currentSigner, unsignedAttributeTable);
                     
                 // add to the liste of signers returned by the signed data
                 collection.Add(currentSigner);
@@ -527,7 +524,7 @@ namespace SignLib.Cades
 
                 TimeStampRequestGenerator requestGenerator = new TimeStampRequestGenerator();
                 requestGenerator.SetCertReq(true);
-                if (TimeStamping.PolicyOid != null) requestGenerator.SetReqPolicy(TimeStamping.PolicyOid.Value.ToString());
+                if (TimeStamping.PolicyOid != null) requestGenerator.SetReqPolicy(TimeStamping.PolicyOid.Value);
 
 				TimeStampRequest request = null;
 				if (TimeStamping.UseNonce)
@@ -546,9 +543,7 @@ namespace SignLib.Cades
                 TimeStampResponse response = new TimeStampResponse(tsaResponse);
                 response.Validate(request);
 
-                object failure = response.GetFailInfo();
-                int value = (failure == null) ? 0 : 1;
-                if (value != 0)
+                if (response.GetFailInfo() != null)
                 {
                     throw new WebException(CustomExceptions.InvalidTimeStampingResponse + 
                                            "Status: " + response.Status.ToString() + "; " +

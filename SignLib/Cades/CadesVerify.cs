@@ -124,7 +124,6 @@ namespace SignLib.Cades
             }
             catch // detached signature
             {
-                CmsProcessable signedContent = new CmsProcessableByteArray(signedArray);
             }
             try
             {
@@ -195,8 +194,7 @@ namespace SignLib.Cades
                 // get signer
                 try
                 {
-                    IX509Store x509Certs = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new System.Collections.ArrayList()));
-                    x509Certs = cmsSignedData.GetCertificates("Collection");
+                    IX509Store x509Certs = cmsSignedData.GetCertificates("Collection");
                     System.Collections.ICollection signerCerts = x509Certs.GetMatches(signer.SignerID);
                     System.Collections.IEnumerator signerEnum = signerCerts.GetEnumerator();
                     signerEnum.MoveNext();
