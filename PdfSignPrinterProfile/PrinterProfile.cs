@@ -64,11 +64,8 @@ namespace PdfSignPrinterProfile
             }
             else
             {
-                short numberOfPrinters;
-
                 // Get the number of printers.
-                numberOfPrinters = port.GetPrintersCount();
-                return numberOfPrinters;
+                return port.GetPrintersCount();
             }
         }
 
