@@ -410,9 +410,9 @@ namespace SignLib.Cades
         {
             try
             {
-                byte[] unsignedMsg = SignMsg(msg, signerCert);
+                byte[] signedMsg = SignMsg(msg, signerCert);
 
-                CmsSignedData signedData = new CmsSignedData(unsignedMsg);
+                CmsSignedData signedData = new CmsSignedData(signedMsg);
                 SignerInformationStore currentSignerStore = signedData.GetSignerInfos();
 
                 byte[] currentSignatureValue = null;
@@ -464,9 +464,7 @@ namespace SignLib.Cades
 
                 signedData = CmsSignedData.ReplaceSigners(signedData, new SignerInformationStore(collection));
                         
-                unsignedMsg = signedData.GetEncoded();
-
-                return unsignedMsg;
+                return signedData.GetEncoded();
             }
             catch
             {
